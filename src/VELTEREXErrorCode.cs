@@ -9,7 +9,7 @@ namespace SelroLix.VSPC
 		/// Values are positional; inserting a member shifts every later implicit code.
 		/// </summary>
 		[Description("")]
-		velterexErrorOk = 0,
+		velterexErrorSuccess = 0,
 		[Description("")]
 		velterexErrorFailed,
 		[Description("")]

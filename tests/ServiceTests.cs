@@ -1,0 +1,18 @@
+namespace SelroLix.VSPC.Tests
+{
+    using Xunit;
+
+    public class ServiceTests
+    {
+        [Fact]
+        public void LicenseKeyNeedsTheDriverService()
+        {
+            Service.NewProcess();
+            Service.Stop();
+            VELTEREXControl control = new VELTEREXControl();
+            VELTEREXException e = Assert.Throws<VELTEREXException>(() => control.LicenseKey = "");
+            Assert.Equal("Error, VELTEREX service is not running.", e.Message);
+            Assert.Equal(VELTEREXErrorCode.velterexErrorFailed, control.GetLastError());
+        }
+    }
+}
