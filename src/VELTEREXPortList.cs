@@ -27,6 +27,7 @@ namespace SelroLix.VSPC
             // Only controls are counted, and ApiInit throws when more than one is counted.
             if (pItem is VELTEREXControl)
             {
+                this.pControl = (VELTEREXControl) pItem;
                 iCtrlsCount++;
             }
         }

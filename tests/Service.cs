@@ -21,7 +21,7 @@ namespace SelroLix.VSPC.Tests
         {
             if (process != null)
                 return;
-            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "velterex-service"));
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(typeof(Service).Assembly.Location), "velterex-service"));
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             process = Process.Start(info);
