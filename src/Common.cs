@@ -69,15 +69,14 @@ namespace SelroLix.VSPC
                         ISynchronizeInvoke invoke = null;
                         try
                         {
-                            // The check uses the Target of the combined delegate. For a multicast
-                            // delegate that is the target of the handler added last.
-                            if (!(del.Target is ISynchronizeInvoke))
+                            // The check uses the Target of this handler.
+                            if (!(delegate2.Target is ISynchronizeInvoke))
                             {
                                 invoke = null;
                             }
                             else
                             {
-                                invoke = (ISynchronizeInvoke) del.Target;
+                                invoke = (ISynchronizeInvoke) delegate2.Target;
                             }
                         }
                         catch

@@ -175,9 +175,8 @@ namespace SelroLix.VSPC
                     if (VSPCPort.OnQueryOpen == null)
                         return 0;
                     appinfo = (VELTEREX_APP)Marshal.PtrToStructure(ptrValue, typeof(VELTEREX_APP));
-                    // Unlike the open cases, this takes the full 260-character buffer, so any
-                    // characters after the terminating null stay in the string.
-                    Common.Fire(VSPCPort.OnQueryOpen, true, appinfo.dwPid, new string(appinfo.pW.cAppPath, 0, 260));
+                    // Same null-terminated path handling as the open cases.
+                    Common.Fire(VSPCPort.OnQueryOpen, true, appinfo.dwPid, new string(appinfo.pW.cAppPath, 0, Array.IndexOf(appinfo.pW.cAppPath, '\0')));
                     // The query-open reply is 1 only if an OnQueryOpen handler called
                     // AllowPortOpen during the Fire above; with no handler the case returns 0
                     // earlier, so the open is refused.

@@ -28,7 +28,7 @@ enum { ErrSuccess = 0, ErrFailed, ErrInvalidParameter, ErrAlreadyInitialized, Er
 enum { EvThirdPartyPortCreate = 0, EvThirdPartyPortRemove, EvPortCreate, EvPortRemove,
        EvTrialExpired = 100, EvPortLimitExceeded, EvLicenseQuotaExceeded };
 enum { PortEvOpen = 0, PortEvOpenBeforeAttach, PortEvQueryOpen, PortEvClose, PortEvRxChar,
-       PortEvDtr, PortEvTimeouts = 21, PortEvUseErrorChar = 32 };
+       PortEvDtr, PortEvUseErrorChar = 32 };
 enum { TypeSingle = 0, TypeOverlapped, TypeTwin };
 
 /* Demo terms: ports that may exist at once, ports that applications may hold open at once, and
@@ -51,7 +51,8 @@ struct bytes { unsigned char *data; size_t len; };
 
 struct port {
     struct port *next;
-    uint32_t number, type;
+    uint32_t number;
+    int type;
     char name[MAX_NAME * 3 + 1], alias[MAX_NAME * 3 + 1], friendly[256], company[256];
     int permanent, query_open, marked, bitrate;
     int cts, dcd, dsr, ring, brk, parity, overrun, framing;
@@ -60,7 +61,7 @@ struct port {
     void *context;
     uint32_t app, pid;              /* application-side handle, 0 while no application holds it */
     char path[260];
-    time_t opened;
+    double opened;                  /* when the application opened it, in seconds */
     struct bytes from_app, to_app;
 };
 
@@ -74,18 +75,26 @@ struct event {
     int has_data;
     unsigned char data[APP_SIZE];
 };
-struct events { int count; struct event list[4]; };
+struct events { int count; struct event list[6]; };
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static int session;
 static api_events api_callback;
 static void *api_context;
 static struct port *ports;
-static uint32_t next_number = 1;
+static uint32_t next_number = 1, next_handle = 1;
 static _Thread_local uint32_t last_error;
+
+static double now(void)
+{
+    struct timespec t;
+    clock_gettime(CLOCK_MONOTONIC, &t);
+    return t.tv_sec + t.tv_nsec / 1e9;
+}
 
 static int fail(uint32_t code) { last_error = code; return 0; }
 static int ok(void) { last_error = ErrSuccess; return 1; }
+static int finish(uint32_t error) { return error ? fail(error) : ok(); }
 
 /* NUL-terminated UTF-16 to UTF-8; returns the count of UTF-16 units, or -1 when it doesn't fit. */
 static int utf8(const uint16_t *s, char *out, size_t size)
@@ -176,6 +185,25 @@ static void to_control(struct events *ev, uint32_t code, const struct port *port
     }
 }
 
+/* A port event for the VELTEREXPort attached to port, if any; with_app carries its VELTEREX_APP. */
+static void to_port(struct events *ev, uint32_t code, const struct port *port, intptr_t value, int with_app)
+{
+    struct event *e;
+    if (!port->attach)
+        return;
+    e = add(ev, code);
+    e->to_port = 1;
+    e->port_callback = port->callback;
+    e->context = port->context;
+    e->value = value;
+    if (with_app) {
+        e->has_data = 1;
+        memcpy(e->data, &port->pid, 4);
+        put_text(e->data + 4, 260, port->path);
+        put_text(e->data + 264, 260, port->path);
+    }
+}
+
 /* Releases the lock, then fires the gathered events; returns the last port callback's reply. */
 static int unlock_and_fire(struct events *ev)
 {
@@ -199,6 +227,69 @@ static void remove_now(struct port *p, struct events *ev)
 {
     to_control(ev, EvPortRemove, p, 0);
     unlink_port(p);
+}
+
+/* The application lets go of port, which goes now if it was marked for deletion. */
+static void app_close(struct port *p, struct events *ev)
+{
+    p->app = 0;
+    to_port(ev, PortEvClose, p, 0, 0);
+    to_control(ev, EvThirdPartyPortRemove, p, 0);
+    if (p->marked)
+        remove_now(p, ev);
+}
+
+/* Ends the application's hold once the trial time has passed; returns 1 when it did. */
+static int trial_over(struct port *p, struct events *ev)
+{
+    if (!p->app || now() - p->opened < DEMO_TRIAL_SECONDS)
+        return 0;
+    to_control(ev, EvTrialExpired, p, 0);
+    app_close(p, ev);
+    return 1;
+}
+
+/* The port attached as handle (driver side), or held by the application as handle (app side). */
+static struct port *by_handle(uint32_t handle, int app_side)
+{
+    struct port *p;
+    for (p = ports; p && !(handle && handle == (app_side ? p->app : p->attach)); p = p->next)
+        ;
+    return p;
+}
+
+/* Takes the lock and finds the port behind handle; a call on a port whose trial is over ends the
+ * application's hold first, and the application's own call then fails. */
+static struct port *lock_handle(uint32_t handle, int app_side, struct events *ev, uint32_t *error)
+{
+    struct port *p;
+
+    pthread_mutex_lock(&lock);
+    p = by_handle(handle, app_side);
+    if (p && trial_over(p, ev))
+        p = by_handle(handle, app_side);
+    *error = p ? ErrSuccess : (ev->count && app_side) ? ErrInvalidLicense : ErrInvalidParameter;
+    return p;
+}
+
+static int append(struct bytes *b, const void *data, uint32_t size)
+{
+    unsigned char *grown = realloc(b->data, b->len + size + 1);
+    if (!grown)
+        return 0;
+    memcpy(grown + b->len, data, size);
+    b->data = grown;
+    b->len += size;
+    return 1;
+}
+
+static uint32_t take(struct bytes *b, void *buffer, uint32_t size)
+{
+    uint32_t n = b->len < size ? (uint32_t) b->len : size;
+    memcpy(buffer, b->data, n);
+    memmove(b->data, b->data + n, b->len - n);
+    b->len -= n;
+    return n;
 }
 
 /* ---- API session and licence ---- */
@@ -487,4 +578,255 @@ int VelteRexGetVirtualW(uint32_t index, char *buffer, uint32_t size, int *marked
     }
     pthread_mutex_unlock(&lock);
     return error ? fail(error) : ok();
+}
+
+/* ---- Attached ports (driver side) ---- */
+
+uint32_t VelteRexAttachW(const uint16_t *name, port_events callback, void *context)
+{
+    struct events ev = { 0 };
+    struct port *p;
+    uint32_t error = ErrSuccess, handle = 0;
+
+    pthread_mutex_lock(&lock);
+    p = find_w(name);
+    if (!session)
+        error = ErrFailed;
+    else if (!p)
+        error = ErrNoSuchPort;
+    else if (p->attach)
+        error = ErrPortAttached;
+    else {
+        p->attach = handle = next_handle++;
+        p->callback = callback;
+        p->context = context;
+        if (p->app)
+            to_port(&ev, PortEvOpenBeforeAttach, p, 0, 1);
+    }
+    unlock_and_fire(&ev);
+    finish(error);
+    return handle;
+}
+
+int VelteRexDetach(uint32_t handle)
+{
+    struct events ev = { 0 };
+    uint32_t error;
+    struct port *p = lock_handle(handle, 0, &ev, &error);
+
+    if (p)
+        p->attach = 0;
+    unlock_and_fire(&ev);
+    return finish(error);
+}
+
+int VelteRexRead(uint32_t handle, void *buffer, uint32_t size, uint32_t *read)
+{
+    struct events ev = { 0 };
+    uint32_t error;
+    struct port *p = lock_handle(handle, 0, &ev, &error);
+
+    if (p)
+        *read = take(&p->from_app, buffer, size);
+    unlock_and_fire(&ev);
+    return finish(error);
+}
+
+int VelteRexWrite(uint32_t handle, const void *data, uint32_t size)
+{
+    struct events ev = { 0 };
+    uint32_t error;
+    struct port *p = lock_handle(handle, 0, &ev, &error);
+
+    if (p && !append(&p->to_app, data, size))
+        error = ErrFailed;
+    unlock_and_fire(&ev);
+    return finish(error);
+}
+
+int VelteRexGetInQueueBytes(uint32_t handle, uint32_t *count)
+{
+    struct events ev = { 0 };
+    uint32_t error;
+    struct port *p = lock_handle(handle, 0, &ev, &error);
+
+    if (p)
+        *count = (uint32_t) p->from_app.len;
+    unlock_and_fire(&ev);
+    return finish(error);
+}
+
+/* A line or error state, or the bitrate emulation flag, of an attached port. */
+static int state(uint32_t handle, size_t offset, int *value, int set)
+{
+    struct events ev = { 0 };
+    uint32_t error;
+    struct port *p = lock_handle(handle, 0, &ev, &error);
+
+    if (p && set)
+        *(int *) ((char *) p + offset) = *value != 0;
+    else if (p)
+        *value = *(int *) ((char *) p + offset);
+    unlock_and_fire(&ev);
+    return finish(error);
+}
+
+#define STATE(Name, field) \
+    int VelteRexGet##Name(uint32_t handle, int *value) { return state(handle, offsetof(struct port, field), value, 0); } \
+    int VelteRexSet##Name(uint32_t handle, int value) { return state(handle, offsetof(struct port, field), &value, 1); }
+STATE(Cts, cts)
+STATE(Dcd, dcd)
+STATE(Dsr, dsr)
+STATE(Ring, ring)
+STATE(Break, brk)
+STATE(Parity, parity)
+STATE(Overrun, overrun)
+STATE(Framing, framing)
+STATE(BitrateEmulation, bitrate)
+
+/* A flag of a port by its name; it needs no session, as a permanent port outlives one. */
+static int flag(const uint16_t *name, size_t offset, int *value, int set)
+{
+    struct port *p;
+
+    pthread_mutex_lock(&lock);
+    p = find_w(name);
+    if (p && set)
+        *(int *) ((char *) p + offset) = *value != 0;
+    else if (p)
+        *value = *(int *) ((char *) p + offset);
+    pthread_mutex_unlock(&lock);
+    return p ? ok() : fail(ErrNoSuchPort);
+}
+
+int VelteRexGetPermanentW(const uint16_t *name, int *value) { return flag(name, offsetof(struct port, permanent), value, 0); }
+int VelteRexSetPermanentW(const uint16_t *name, int value) { return flag(name, offsetof(struct port, permanent), &value, 1); }
+int VelteRexGetQueryOpenW(const uint16_t *name, int *value) { return flag(name, offsetof(struct port, query_open), value, 0); }
+int VelteRexSetQueryOpenW(const uint16_t *name, int value) { return flag(name, offsetof(struct port, query_open), &value, 1); }
+int VelteRexGetPortTypeW(const uint16_t *name, int *type) { return flag(name, offsetof(struct port, type), type, 0); }
+
+/* ---- Application side: a stand-in for the program that opens the virtual COM port ---- */
+
+static uint32_t open_check(const uint16_t *name, struct port **found, struct events *ev)
+{
+    struct port *p;
+    int held = 0;
+
+    for (p = ports; p; p = p->next)
+        held += p->app != 0;
+    *found = p = find_w(name);
+    if (!p)
+        return ErrNoSuchPort;
+    if (p->app)
+        return ErrPortInUse;
+    if (held >= DEMO_LICENSES) {
+        to_control(ev, EvLicenseQuotaExceeded, NULL, DEMO_LICENSES);
+        return ErrInvalidLicense;
+    }
+    return ErrSuccess;
+}
+
+/* Opens the port for the application pid at path; returns its handle, or 0. A port whose QueryOpen
+ * flag is on asks its attached VELTEREXPort first, and opens only on a nonzero reply. */
+uint32_t AppOpen(const uint16_t *name, uint32_t pid, const uint16_t *path)
+{
+    struct events ev = { 0 };
+    struct port *p;
+    char text[260];
+    uint32_t error, handle = 0;
+
+    if (utf8(path, text, sizeof text) < 0)
+        return fail(ErrInvalidParameter);
+    pthread_mutex_lock(&lock);
+    error = open_check(name, &p, &ev);
+    if (!error && p->query_open && p->attach) {
+        p->pid = pid;
+        strcpy(p->path, text);
+        to_port(&ev, PortEvQueryOpen, p, 0, 1);
+        if (!unlock_and_fire(&ev))
+            return fail(ErrFailed);
+        ev.count = 0;
+        pthread_mutex_lock(&lock);
+        error = open_check(name, &p, &ev);
+    }
+    if (!error) {
+        p->app = handle = next_handle++;
+        p->pid = pid;
+        strcpy(p->path, text);
+        p->opened = now();
+        to_port(&ev, PortEvOpen, p, 0, 1);
+        to_control(&ev, EvThirdPartyPortCreate, p, 0);
+    }
+    unlock_and_fire(&ev);
+    finish(error);
+    return handle;
+}
+
+int AppClose(uint32_t handle)
+{
+    struct events ev = { 0 };
+    uint32_t error;
+    struct port *p = lock_handle(handle, 1, &ev, &error);
+
+    if (p)
+        app_close(p, &ev);
+    unlock_and_fire(&ev);
+    return finish(error);
+}
+
+int AppWrite(uint32_t handle, const void *data, uint32_t size)
+{
+    struct events ev = { 0 };
+    uint32_t error;
+    struct port *p = lock_handle(handle, 1, &ev, &error);
+
+    if (p && !append(&p->from_app, data, size))
+        error = ErrFailed;
+    else if (p)
+        to_port(&ev, PortEvRxChar, p, 0, 0);
+    unlock_and_fire(&ev);
+    return finish(error);
+}
+
+int AppRead(uint32_t handle, void *buffer, uint32_t size, uint32_t *read)
+{
+    struct events ev = { 0 };
+    uint32_t error;
+    struct port *p = lock_handle(handle, 1, &ev, &error);
+
+    if (p)
+        *read = take(&p->to_app, buffer, size);
+    unlock_and_fire(&ev);
+    return finish(error);
+}
+
+/* The application changed a line or setting (PortEvDtr to PortEvUseErrorChar): value is the new
+ * value, for the Timeouts event (21) a pointer to a COMMTIMEOUTS. */
+int AppSetting(uint32_t handle, uint32_t event, intptr_t value)
+{
+    struct events ev = { 0 };
+    uint32_t error;
+    struct port *p = lock_handle(handle, 1, &ev, &error);
+
+    if (p && (event < PortEvDtr || event > PortEvUseErrorChar))
+        error = ErrInvalidParameter;
+    else if (p)
+        to_port(&ev, event, p, value, 0);
+    unlock_and_fire(&ev);
+    return finish(error);
+}
+
+/* The states the control set, as bits: 1 CTS, 2 DSR, 4 RING, 8 DCD, 16 break, 32 parity,
+ * 64 overrun, 128 framing error. */
+int AppLines(uint32_t handle, uint32_t *lines)
+{
+    struct events ev = { 0 };
+    uint32_t error;
+    struct port *p = lock_handle(handle, 1, &ev, &error);
+
+    if (p)
+        *lines = p->cts | p->dsr << 1 | p->ring << 2 | p->dcd << 3 | p->brk << 4 | p->parity << 5
+                 | p->overrun << 6 | p->framing << 7;
+    unlock_and_fire(&ev);
+    return finish(error);
 }
