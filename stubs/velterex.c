@@ -39,8 +39,7 @@ enum { TypeSingle = 0, TypeOverlapped, TypeTwin };
 #define VERSION_TEXT "velterex stand-in 1.0"
 #define MAX_NAME 34
 
-/* Offsets and sizes of VELTEREX_PORT, VELTEREX_APP and VELTEREXInfo as Mono lays them out. */
-#define PORT_SIZE 112
+/* Sizes of VELTEREX_APP and VELTEREXInfo as Mono lays them out. */
 #define APP_SIZE 784
 #define INFO_SIZE 1232
 
@@ -620,28 +619,41 @@ int VelteRexDetach(uint32_t handle)
     return finish(error);
 }
 
-int VelteRexRead(uint32_t handle, void *buffer, uint32_t size, uint32_t *read)
+/* Each side reads what the other side wrote; the application's data raises RxChar. */
+static int read_bytes(uint32_t handle, int app_side, void *buffer, uint32_t size, uint32_t *read)
 {
     struct events ev = { 0 };
     uint32_t error;
-    struct port *p = lock_handle(handle, 0, &ev, &error);
+    struct port *p = lock_handle(handle, app_side, &ev, &error);
 
     if (p)
-        *read = take(&p->from_app, buffer, size);
+        *read = take(app_side ? &p->to_app : &p->from_app, buffer, size);
     unlock_and_fire(&ev);
     return finish(error);
 }
 
-int VelteRexWrite(uint32_t handle, const void *data, uint32_t size)
+static int write_bytes(uint32_t handle, int app_side, const void *data, uint32_t size)
 {
     struct events ev = { 0 };
     uint32_t error;
-    struct port *p = lock_handle(handle, 0, &ev, &error);
+    struct port *p = lock_handle(handle, app_side, &ev, &error);
 
-    if (p && !append(&p->to_app, data, size))
+    if (p && !append(app_side ? &p->from_app : &p->to_app, data, size))
         error = ErrFailed;
+    else if (p && app_side)
+        to_port(&ev, PortEvRxChar, p, 0, 0);
     unlock_and_fire(&ev);
     return finish(error);
+}
+
+int VelteRexRead(uint32_t handle, void *buffer, uint32_t size, uint32_t *read)
+{
+    return read_bytes(handle, 0, buffer, size, read);
+}
+
+int VelteRexWrite(uint32_t handle, const void *data, uint32_t size)
+{
+    return write_bytes(handle, 0, data, size);
 }
 
 int VelteRexGetInQueueBytes(uint32_t handle, uint32_t *count)
@@ -656,6 +668,16 @@ int VelteRexGetInQueueBytes(uint32_t handle, uint32_t *count)
     return finish(error);
 }
 
+static void get_or_set(struct port *p, size_t offset, int *value, int set)
+{
+    int *field = (int *) ((char *) p + offset);
+
+    if (set)
+        *field = *value != 0;
+    else
+        *value = *field;
+}
+
 /* A line or error state, or the bitrate emulation flag, of an attached port. */
 static int state(uint32_t handle, size_t offset, int *value, int set)
 {
@@ -663,10 +685,8 @@ static int state(uint32_t handle, size_t offset, int *value, int set)
     uint32_t error;
     struct port *p = lock_handle(handle, 0, &ev, &error);
 
-    if (p && set)
-        *(int *) ((char *) p + offset) = *value != 0;
-    else if (p)
-        *value = *(int *) ((char *) p + offset);
+    if (p)
+        get_or_set(p, offset, value, set);
     unlock_and_fire(&ev);
     return finish(error);
 }
@@ -691,10 +711,8 @@ static int flag(const uint16_t *name, size_t offset, int *value, int set)
 
     pthread_mutex_lock(&lock);
     p = find_w(name);
-    if (p && set)
-        *(int *) ((char *) p + offset) = *value != 0;
-    else if (p)
-        *value = *(int *) ((char *) p + offset);
+    if (p)
+        get_or_set(p, offset, value, set);
     pthread_mutex_unlock(&lock);
     return p ? ok() : fail(ErrNoSuchPort);
 }
@@ -776,28 +794,12 @@ int AppClose(uint32_t handle)
 
 int AppWrite(uint32_t handle, const void *data, uint32_t size)
 {
-    struct events ev = { 0 };
-    uint32_t error;
-    struct port *p = lock_handle(handle, 1, &ev, &error);
-
-    if (p && !append(&p->from_app, data, size))
-        error = ErrFailed;
-    else if (p)
-        to_port(&ev, PortEvRxChar, p, 0, 0);
-    unlock_and_fire(&ev);
-    return finish(error);
+    return write_bytes(handle, 1, data, size);
 }
 
 int AppRead(uint32_t handle, void *buffer, uint32_t size, uint32_t *read)
 {
-    struct events ev = { 0 };
-    uint32_t error;
-    struct port *p = lock_handle(handle, 1, &ev, &error);
-
-    if (p)
-        *read = take(&p->to_app, buffer, size);
-    unlock_and_fire(&ev);
-    return finish(error);
+    return read_bytes(handle, 1, buffer, size, read);
 }
 
 /* The application changed a line or setting (PortEvDtr to PortEvUseErrorChar): value is the new
