@@ -262,12 +262,14 @@ static struct port *by_handle(uint32_t handle, int app_side)
 static struct port *lock_handle(uint32_t handle, int app_side, struct events *ev, uint32_t *error)
 {
     struct port *p;
+    int ended;
 
     pthread_mutex_lock(&lock);
     p = by_handle(handle, app_side);
-    if (p && trial_over(p, ev))
+    ended = p && trial_over(p, ev);
+    if (ended)
         p = by_handle(handle, app_side);
-    *error = p ? ErrSuccess : (ev->count && app_side) ? ErrInvalidLicense : ErrInvalidParameter;
+    *error = p ? ErrSuccess : (ended && app_side) ? ErrInvalidLicense : ErrInvalidParameter;
     return p;
 }
 
