@@ -30,7 +30,7 @@ namespace SelroLix.VSPC
             if ((EC != VELTEREXErrorCode.velterexErrorSuccess) && isSrvRun)
             {
                 uint cchBuffer = 250;
-                IntPtr lpBuffer = Marshal.AllocHGlobal((int) cchBuffer);
+                IntPtr lpBuffer = Marshal.AllocHGlobal((int) cchBuffer * 2);
                 // The return value is the length of the message text used below. Zero means no
                 // message could be fetched, and the generic text is thrown instead.
                 uint num2 = VelteRexGetErrorMessage(EC, lpBuffer, (uint) 250);

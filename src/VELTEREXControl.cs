@@ -86,7 +86,10 @@ namespace SelroLix.VSPC
         internal void ApiInit(string strLicenseKey)
         {
             // The IUnknown lets the static callback map the Context pointer back to this instance.
+            // Its reference is released at once: the pointer stays valid while this control lives,
+            // and holding it would keep the control from ever being finalized.
             IntPtr unk = Marshal.GetIUnknownForObject(this);
+            Marshal.Release(unk);
             ArrayList list = null;
             if (this.PortList == null)
             {

@@ -446,8 +446,10 @@ namespace SelroLix.VSPC
         public void Attach()
         {
             // This pointer is passed as the callback context and converted back to this instance
-            // in FNVSPCPORTEvents.
+            // in FNVSPCPORTEvents. Its reference is released at once, as in ApiInit, so the port
+            // can still be finalized and detached.
             IntPtr handle = Marshal.GetIUnknownForObject(this);
+            Marshal.Release(handle);
 
             hPort = VelteRexAttach(PortName, lpFNVSPCPORTEvents, handle);
             // A zero handle means the attach failed; the handle stays 0, so the Set calls below
@@ -526,9 +528,10 @@ namespace SelroLix.VSPC
                 // throws.
                 Marshal.FreeHGlobal(mem);
                 Common.CreateExceptionAndError(VelteRexGetLastError());
+                return 0;
             }
 
-            // Runs on both success and failure unless the error path threw.
+            // Runs only on success; the error path freed the buffer already.
             Marshal.FreeHGlobal(mem);
             return lpNumberOfBytesRead;
         }
@@ -559,6 +562,7 @@ namespace SelroLix.VSPC
             {
                 Marshal.FreeHGlobal(mem);
                 Common.CreateExceptionAndError(VelteRexGetLastError());
+                return;
             }
 
             Marshal.FreeHGlobal(mem);

@@ -1,6 +1,7 @@
 namespace SelroLix.VSPC.Tests
 {
     using System;
+    using System.Threading;
     using Xunit;
 
     /// <summary>
@@ -22,6 +23,21 @@ namespace SelroLix.VSPC.Tests
             // What the control's finalizer does when the process lets it go.
             control.ApiClose();
             GC.SuppressFinalize(control);
+        }
+
+        /// <summary>
+        /// Runs action on a thread of its own and then the finalizers, so that what it created and
+        /// let go is finalized: Mono keeps alive whatever a live thread's stack may point to.
+        /// </summary>
+        internal static void LetGo(Action action)
+        {
+            Exception error = null;
+            Thread thread = new Thread(() => { try { action(); } catch (Exception e) { error = e; } });
+            thread.Start();
+            thread.Join();
+            Assert.Null(error);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
         }
 
         internal static VELTEREXException Throws(VELTEREXErrorCode code, Action action)

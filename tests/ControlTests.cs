@@ -24,6 +24,9 @@ namespace SelroLix.VSPC.Tests
         [Fact]
         public void LicenseKeyOpensTheSessionAtRunTime()
         {
+            // A control that the program lets go is no longer counted, and closed the session.
+            LetGo(() => new VELTEREXControl().LicenseKey = "");
+
             VELTEREXException e = Throws(VELTEREXErrorCode.velterexErrorInvalidLicense, () => control.LicenseKey = "NOT-A-KEY");
             Assert.Equal("The license is not valid.", e.Message);
             Assert.Equal("Information unavailable", control.Version);

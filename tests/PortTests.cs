@@ -75,6 +75,13 @@ namespace SelroLix.VSPC.Tests
             port.Write(memory, 1);
             Marshal.FreeHGlobal(memory);
             Assert.Equal("ok!", App.Read(app));
+
+            // Once the session is closed and no service is found, a read or write fails quietly.
+            control.ApiClose();
+            Service.Stop();
+            new VELTEREXPort();
+            Assert.Equal(0u, port.ReadArray(ref buffer, 5));
+            port.WriteArray(buffer, 5);
         }
 
         [Fact]
