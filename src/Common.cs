@@ -33,10 +33,10 @@ namespace SelroLix.VSPC
                 IntPtr lpBuffer = Marshal.AllocHGlobal((int) cchBuffer * 2);
                 // The return value is the length of the message text used below. Zero means no
                 // message could be fetched, and the generic text is thrown instead.
-                uint num2 = VelteRexGetErrorMessage(EC, lpBuffer, (uint) 250);
-                if (num2 > 0)
+                uint messageLength = VelteRexGetErrorMessage(EC, lpBuffer, cchBuffer);
+                if (messageLength > 0)
                 {
-                    string errorMessage = Marshal.PtrToStringAuto(lpBuffer, (int) num2);
+                    string errorMessage = Marshal.PtrToStringAuto(lpBuffer, (int) messageLength);
                     // The unmanaged buffer is freed before the throw on both paths, so it never
                     // outlives this call.
                     Marshal.FreeHGlobal(lpBuffer);
@@ -65,18 +65,18 @@ namespace SelroLix.VSPC
                     int index = 0;
                     while (index < invocationList.Length)
                     {
-                        Delegate delegate2 = invocationList[index];
+                        Delegate handler = invocationList[index];
                         ISynchronizeInvoke invoke = null;
                         try
                         {
                             // The check uses the Target of this handler.
-                            if (!(delegate2.Target is ISynchronizeInvoke))
+                            if (!(handler.Target is ISynchronizeInvoke))
                             {
                                 invoke = null;
                             }
                             else
                             {
-                                invoke = (ISynchronizeInvoke) delegate2.Target;
+                                invoke = (ISynchronizeInvoke) handler.Target;
                             }
                         }
                         catch
@@ -85,14 +85,14 @@ namespace SelroLix.VSPC
                         }
                         if ((invoke == null) || !invoke.InvokeRequired)
                         {
-                            delegate2.DynamicInvoke(args);
+                            handler.DynamicInvoke(args);
                         }
                         else
                         {
                             // ISynchronizeInvoke.Invoke blocks until the handler has run on the
                             // owning thread. A handler that throws ends the loop, and later
                             // handlers are not called.
-                            invoke.Invoke(delegate2, args);
+                            invoke.Invoke(handler, args);
                         }
                         index++;
                     }
@@ -105,10 +105,9 @@ namespace SelroLix.VSPC
         /// </summary>
         public static void OnCreate()
         {
-            // 0x80003 is PIPE_ACCESS_DUPLEX (3) combined with FILE_FLAG_FIRST_PIPE_INSTANCE
-            // (0x80000). With that flag the call fails if a pipe of this name already exists, and
-            // that failure is read as the service being present.
-            IntPtr handle = CreateNamedPipe(@"\\.\pipe\AFC81CB4-EC9A-4918-B4CC-F7C5DC8459E8", 0x80003u, 0, 1, 0, 0, 0, IntPtr.Zero);
+            // With FILE_FLAG_FIRST_PIPE_INSTANCE the call fails if a pipe of this name already
+            // exists, and that failure is read as the service being present.
+            IntPtr handle = CreateNamedPipe(@"\\.\pipe\AFC81CB4-EC9A-4918-B4CC-F7C5DC8459E8", PIPE_ACCESS_DUPLEX | FILE_FLAG_FIRST_PIPE_INSTANCE, 0, 1, 0, 0, 0, IntPtr.Zero);
             if (handle.ToInt32() == -1)
             {
                 isSrvRun = true;
