@@ -101,8 +101,7 @@ namespace SelroLix.VSPC
                     Common.CreateExceptionAndError(VELTEREXErrorCode.velterexErrorFailed);
                 }
             }
-            ArrayList listPorts = VELTEREXPortList.listPorts;
-            lock (listPorts)
+            lock (VELTEREXPortList.listPorts)
             {
                 if (!VELTEREXPortList.bApiInitialised)
                 {
@@ -143,8 +142,7 @@ namespace SelroLix.VSPC
                         port.Attach();
                     }
                 }
-                listPorts = VELTEREXPortList.listPorts;
-                lock (listPorts)
+                lock (VELTEREXPortList.listPorts)
                 {
                     // The queue is cleared only after every entry in the snapshot was handled.
                     VELTEREXPortList.listPorts.Clear();
@@ -158,8 +156,7 @@ namespace SelroLix.VSPC
         internal void ApiClose()
         {
             // Uses the same lock as ApiInit, so closing and initialising cannot interleave.
-            ArrayList listPorts = VELTEREXPortList.listPorts;
-            lock (listPorts)
+            lock (VELTEREXPortList.listPorts)
             {
                 if (VELTEREXPortList.bApiInitialised)
                 {

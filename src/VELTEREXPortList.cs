@@ -42,38 +42,34 @@ namespace SelroLix.VSPC
 
         internal static void addPort(object pPort)
         {
-            ArrayList listPorts = VELTEREXPortList.listPorts;
             lock (listPorts)
             {
-                VELTEREXPortList.listPorts.Add(pPort);
+                listPorts.Add(pPort);
             }
         }
 
         internal void remPort(object pPort)
         {
-            ArrayList listPorts = VELTEREXPortList.listPorts;
             lock (listPorts)
             {
-                VELTEREXPortList.listPorts.Remove(pPort);
+                listPorts.Remove(pPort);
             }
         }
 
         private void clearAll()
         {
-            ArrayList listPorts = VELTEREXPortList.listPorts;
             lock (listPorts)
             {
-                VELTEREXPortList.listPorts.Clear();
+                listPorts.Clear();
             }
         }
 
         private void getList(out ArrayList _listPorts)
         {
-            ArrayList listPorts = VELTEREXPortList.listPorts;
             lock (listPorts)
             {
                 // Hands back a shallow copy, so callers can iterate it without holding the lock.
-                _listPorts = (ArrayList) VELTEREXPortList.listPorts.Clone();
+                _listPorts = (ArrayList) listPorts.Clone();
             }
         }
     }
