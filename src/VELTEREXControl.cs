@@ -209,68 +209,66 @@ namespace SelroLix.VSPC
             // Native callback, static because the native library holds only a function pointer.
             // Context is the IUnknown from ApiInit, turned back into the owning control.
             VELTEREX_PORT structure;
-            object objectForIUnknown = null;
-            objectForIUnknown = Marshal.GetObjectForIUnknown(Context);
+            VELTEREXControl control = (VELTEREXControl) Marshal.GetObjectForIUnknown(Context);
             // Event values not listed below are ignored.
             switch (Event)
             {
                 case VELTEREXEvent.velterexEventThirdPartyPortCreate:
-                    if (((VELTEREXControl) objectForIUnknown).OnThirdPartyPortCreate != null)
+                    if (control.OnThirdPartyPortCreate != null)
                     {
                         // For port events ulValue points to an VELTEREX_PORT, and it is read only
                         // when a handler is attached. The name runs to the first NUL in cPortName,
                         // so a buffer holding "COM5\0…" yields "COM5".
                         structure = (VELTEREX_PORT) Marshal.PtrToStructure(ulValue, typeof(VELTEREX_PORT));
-                        Common.Fire(((VELTEREXControl) objectForIUnknown).OnThirdPartyPortCreate, true, new object[] { new string(structure.pnW.cPortName, 0, Array.IndexOf(structure.pnW.cPortName, '\0')) });
+                        Common.Fire(control.OnThirdPartyPortCreate, true, new object[] { new string(structure.pnW.cPortName, 0, Array.IndexOf(structure.pnW.cPortName, '\0')) });
                     }
                     return;
 
                 case VELTEREXEvent.velterexEventThirdPartyPortRemove:
-                    if (((VELTEREXControl) objectForIUnknown).OnThirdPartyPortRemove != null)
+                    if (control.OnThirdPartyPortRemove != null)
                     {
                         structure = (VELTEREX_PORT) Marshal.PtrToStructure(ulValue, typeof(VELTEREX_PORT));
-                        Common.Fire(((VELTEREXControl) objectForIUnknown).OnThirdPartyPortRemove, true, new object[] { new string(structure.pnW.cPortName, 0, Array.IndexOf(structure.pnW.cPortName, '\0')) });
-                        return;
+                        Common.Fire(control.OnThirdPartyPortRemove, true, new object[] { new string(structure.pnW.cPortName, 0, Array.IndexOf(structure.pnW.cPortName, '\0')) });
                     }
                     return;
 
                 case VELTEREXEvent.velterexEventPortCreate:
-                    if (((VELTEREXControl) objectForIUnknown).OnPortCreate != null)
+                    if (control.OnPortCreate != null)
                     {
                         structure = (VELTEREX_PORT) Marshal.PtrToStructure(ulValue, typeof(VELTEREX_PORT));
-                        Common.Fire(((VELTEREXControl) objectForIUnknown).OnPortCreate, true, new object[] { new string(structure.pnW.cPortName, 0, Array.IndexOf(structure.pnW.cPortName, '\0')) });
+                        Common.Fire(control.OnPortCreate, true, new object[] { new string(structure.pnW.cPortName, 0, Array.IndexOf(structure.pnW.cPortName, '\0')) });
                     }
                     return;
 
                 case VELTEREXEvent.velterexEventPortRemove:
-                    if (((VELTEREXControl) objectForIUnknown).OnPortRemove != null)
+                    if (control.OnPortRemove != null)
                     {
                         structure = (VELTEREX_PORT) Marshal.PtrToStructure(ulValue, typeof(VELTEREX_PORT));
-                        Common.Fire(((VELTEREXControl) objectForIUnknown).OnPortRemove, true, new object[] { new string(structure.pnW.cPortName, 0, Array.IndexOf(structure.pnW.cPortName, '\0')) });
+                        Common.Fire(control.OnPortRemove, true, new object[] { new string(structure.pnW.cPortName, 0, Array.IndexOf(structure.pnW.cPortName, '\0')) });
                     }
                     return;
 
                 case VELTEREXEvent.velterexEventTrialExpired:
-                    if (((VELTEREXControl) objectForIUnknown).OnTrialExpired != null)
+                    if (control.OnTrialExpired != null)
                     {
                         structure = (VELTEREX_PORT) Marshal.PtrToStructure(ulValue, typeof(VELTEREX_PORT));
-                        Common.Fire(((VELTEREXControl) objectForIUnknown).OnTrialExpired, true, new object[] { new string(structure.pnW.cPortName, 0, Array.IndexOf(structure.pnW.cPortName, '\0')) });
+                        Common.Fire(control.OnTrialExpired, true, new object[] { new string(structure.pnW.cPortName, 0, Array.IndexOf(structure.pnW.cPortName, '\0')) });
                     }
                     return;
 
                 case VELTEREXEvent.velterexEventPortLimitExceeded:
-                    if (((VELTEREXControl) objectForIUnknown).OnPortLimitExceeded != null)
+                    if (control.OnPortLimitExceeded != null)
                     {
                         structure = (VELTEREX_PORT) Marshal.PtrToStructure(ulValue, typeof(VELTEREX_PORT));
-                        Common.Fire(((VELTEREXControl) objectForIUnknown).OnPortLimitExceeded, true, new object[] { new string(structure.pnW.cPortName, 0, Array.IndexOf(structure.pnW.cPortName, '\0')) });
+                        Common.Fire(control.OnPortLimitExceeded, true, new object[] { new string(structure.pnW.cPortName, 0, Array.IndexOf(structure.pnW.cPortName, '\0')) });
                     }
                     return;
 
                 case VELTEREXEvent.velterexEventLicenseQuotaExceeded:
-                    if (((VELTEREXControl) objectForIUnknown).OnLicenseQuotaExceeded != null)
+                    if (control.OnLicenseQuotaExceeded != null)
                     {
                         // For this event ulValue holds the license count itself, not a pointer.
-                        Common.Fire(((VELTEREXControl) objectForIUnknown).OnLicenseQuotaExceeded, true, new object[] { ulValue.ToInt32() });
+                        Common.Fire(control.OnLicenseQuotaExceeded, true, new object[] { ulValue.ToInt32() });
                     }
                     return;
             }
