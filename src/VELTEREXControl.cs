@@ -41,7 +41,7 @@ namespace SelroLix.VSPC
         [DllImport("velterex.dll", EntryPoint="VelteRexApiClose", CharSet=System.Runtime.InteropServices.CharSet.Unicode, SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
         private static extern void VelteRexApiClose();
         [DllImport("velterex.dll", EntryPoint="VelteRexCreatePortW", CharSet=System.Runtime.InteropServices.CharSet.Unicode, SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        private static extern bool VelteRexCreatePort(string unPortName);
+        private static extern bool VelteRexCreatePort(string lpszPortName);
         [DllImport("velterex.dll", EntryPoint="VelteRexCreatePortExW", CharSet=System.Runtime.InteropServices.CharSet.Unicode, SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
         private static extern bool VelteRexCreatePortEx(string sPortName, string sFriendlyName, string sCompanyName);
         [DllImport("velterex.dll", EntryPoint="VelteRexCreatePortOverlappedW", CharSet=System.Runtime.InteropServices.CharSet.Unicode, SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]

@@ -118,7 +118,7 @@ namespace SelroLix.VSPC
         [DllImport("velterex.dll", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = false, CallingConvention = CallingConvention.Cdecl)]
         private static extern bool VelteRexSetFraming(uint hPort, bool bFraming);
         [DllImport("velterex.dll", EntryPoint = "VelteRexCreatePortW", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = false, CallingConvention = CallingConvention.Cdecl)]
-        private static extern bool VelteRexCreatePort(string unPortNo);
+        private static extern bool VelteRexCreatePort(string lpszPortName);
         [DllImport("velterex.dll", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = false, CallingConvention = CallingConvention.Cdecl)]
         private static extern bool VelteRexGetPortType(uint unPortNo, ref VELTEREXPortType PortType);
         [DllImport("velterex.dll", EntryPoint = "VelteRexGetPortTypeW", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = false, CallingConvention = CallingConvention.Cdecl)]
